@@ -38,6 +38,7 @@ namespace SnapTool
             FormBorderStyle = FormBorderStyle.None;
             TopMost = true;
             ShowInTaskbar = false;
+            StartPosition = FormStartPosition.Manual;
             Size = new Size(300, 50);
             Rectangle r = SystemInformation.VirtualScreen;
             // Placed 30 px from the right and 180 px above the bottom of the whole virtual screen,
