@@ -45,6 +45,7 @@ namespace SnapTool
 
             ToolTip tip = new ToolTip();
             tip.SetToolTip(this, "拖动移动\u3000右键菜单\u3000双击/Esc 关闭");
+            Disposed += delegate { tip.Dispose(); };
         }
 
         private void SaveAs()

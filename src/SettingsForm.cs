@@ -143,6 +143,15 @@ namespace SnapTool
             };
             Controls.Add(cancel);
 
+            // 标题栏关闭也还原预览
+            FormClosing += delegate {
+                if (DialogResult != DialogResult.OK && preview != null)
+                {
+                    preview.Opacity = origOpacity / 100.0;
+                    if (origShow) preview.Show(); else preview.Hide();
+                }
+            };
+
             // Enter triggers OK and Esc triggers Cancel, so Esc also reverts the preview.
             AcceptButton = ok;
             CancelButton = cancel;

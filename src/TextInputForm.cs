@@ -67,6 +67,8 @@ namespace SnapTool
             cancel.Text = "取消"; cancel.Left = 244; cancel.Top = 44; cancel.Width = 66; cancel.Height = 26;
             cancel.Click += delegate { DialogResult = DialogResult.Cancel; Close(); };
             Controls.Add(cancel);
+            // 面板放到最底层，不遮住确定和取消
+            pnl.SendToBack();
 
             // Focus is set on Shown because before the form is visible the focus request would not
             // take.

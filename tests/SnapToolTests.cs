@@ -114,14 +114,18 @@ namespace SnapTool.Tests
             {
                 btn.Opacity = 0.8;
                 btn.Show();
-                WhenShown<SettingsForm>(f => {
-                    f.Controls.OfType<TrackBar>().First().Value = 30;
-                    f.Controls.OfType<CheckBox>().First().Checked = false;
-                    Click(f, "取消");
-                });
-                btn.ContextMenuStrip.Items[1].PerformClick();
-                Assert.Equal(0.8, btn.Opacity, 2);
-                Assert.True(btn.Visible);
+                // 点取消，或者点标题栏的关闭
+                foreach (Action<SettingsForm> close in new Action<SettingsForm>[] { f => Click(f, "取消"), f => f.Close() })
+                {
+                    WhenShown<SettingsForm>(f => {
+                        f.Controls.OfType<TrackBar>().First().Value = 30;
+                        f.Controls.OfType<CheckBox>().First().Checked = false;
+                        close(f);
+                    });
+                    btn.ContextMenuStrip.Items[1].PerformClick();
+                    Assert.Equal(0.8, btn.Opacity, 2);
+                    Assert.True(btn.Visible);
+                }
                 Assert.Equal(80, Program.OpacityPct);
                 Assert.False(File.Exists(Program.ConfigPath));
             }
@@ -194,8 +198,10 @@ namespace SnapTool.Tests
                 CaptureForm f = Overlay();
                 Drag(f, 0, 0, 100, 60);
                 Click(f, "文字");
+                Control hit = null;
                 WhenShown<TextInputForm>(t => {
                     t.Controls.OfType<TextBox>().First().Text = text;
+                    hit = t.GetChildAtPoint(new Point(200, 55));    // 确定按钮上的一点
                     Click(t, "确定");
                 });
                 Mouse(f, "OnMouseDown", 10, 10);
@@ -206,6 +212,7 @@ namespace SnapTool.Tests
                         for (int x = 0; x < r.Width; x++)
                             red |= r.GetPixel(x, y) != At(x, y);
                     Assert.Equal(text != "", red);
+                    Assert.Equal("确定", hit.Text);
                 }
             }
         }
