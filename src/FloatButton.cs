@@ -20,7 +20,7 @@ namespace SnapTool
             BackColor = Color.FromArgb(41, 182, 246);
             Size = new Size(48, 48);
             Rectangle wa = Screen.PrimaryScreen.WorkingArea;
-            Location = new Point(wa.Right - 48 - 16, wa.Top + wa.Height / 3);
+            Location = new Point(wa.Right - Width - 16, wa.Top + wa.Height / 3);
 
             ContextMenuStrip cms = new ContextMenuStrip();
             cms.Items.Add("截图").Click += delegate { StartCapture(); };

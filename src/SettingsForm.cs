@@ -15,7 +15,7 @@ namespace SnapTool
         public SettingsForm(FloatButton btn)
         {
             preview = btn;
-            Text = string.Format("{0} · 设置", "allerex");
+            Text = "allerex · 设置";
             FormBorderStyle = FormBorderStyle.FixedDialog;
             StartPosition = FormStartPosition.CenterScreen;
             MaximizeBox = false;

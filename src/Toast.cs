@@ -43,7 +43,7 @@ namespace SnapTool
             Rectangle r = SystemInformation.VirtualScreen;
             // Placed 30 px from the right and 180 px above the bottom of the whole virtual screen,
             // which on several monitors is the far right-bottom corner.
-            Location = new Point(r.Right - 300 - 30, r.Bottom - 50 - 180);
+            Location = new Point(r.Right - Width - 30, r.Bottom - Height - 180);
             BackColor = Color.FromArgb(22, 22, 22);
             Opacity = 0.94;
             DoubleBuffered = true;
